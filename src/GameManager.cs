@@ -286,8 +286,8 @@ public class GameManager : MonoBehaviour
                 {
                     if (running)
                     {
-                        csec += 1;
                         time_text.text = min.ToString().PadLeft(3, '0') + ":" + sec.ToString().PadLeft(2, '0') + ":" + csec.ToString().PadLeft(2, '0');
+                        csec += 1;
                     }
                     yield return new WaitForSeconds(0.01f);
                 }
