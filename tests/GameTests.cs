@@ -9,7 +9,8 @@ using Xunit;
 
 /// <summary>
 /// One test a job, each through scene 0 as play/ builds it, moving the stand-in's clock on by hand
-/// in frames of 0.01 s; then the rules the jobs rest on. Seed 0 makes the first piece the U shape.
+/// in frames of 0.01 s; then the rules the jobs rest on. Seed 1 makes the first piece one that is
+/// not its own mirror image, so a wrong turn shows.
 /// </summary>
 public class GameTests
 {
@@ -18,7 +19,7 @@ public class GameTests
 
     static GameManager Load()
     {
-        UnityEngine.Random.InitState(0);
+        UnityEngine.Random.InitState(1);
         SceneManager.scenes[0] = Scene.Build;
         SceneManager.LoadScene(0);
         return Scene.game;
@@ -70,7 +71,7 @@ public class GameTests
         Assert.All(Grid.grid_objects, row => Assert.Equal(10, row.Count));
         Assert.All(new[] { 0, 1, 2 }, box => Assert.Equal(5, Preview(box).Count(c => c != '0')));
         // Its first step down is taken at once, so only its bottom row shows.
-        Assert.Equal(new[] { (19, 4), (19, 5), (19, 6) }, Piece());
+        Assert.Equal(new[] { (19, 4), (19, 5) }, Piece());
         Run(0.51);
         Assert.Equal(18, Piece().Min(cell => cell.row));
         Assert.Equal("000:00:51", Scene.time_text.text);
@@ -169,7 +170,7 @@ public class GameTests
     [Fact]
     public void ABlockedSpawnShowsThePanelAndStopsPlay()
     {
-        var game = Load();
+        Load();
         Fill(19, 1);
         Run(0.51);
         Assert.True(Scene.panel.activeSelf);
