@@ -53,6 +53,15 @@ public class GameTests
         }
     }
 
+    /// <summary>Three rows down, so every cell of the piece is on the grid.</summary>
+    static void ShowWhole(GameManager game)
+    {
+        for (int i = 0; i < 3; i++)
+        {
+            game.MDown(performed);
+        }
+    }
+
     static int Bells(Action act)
     {
         var before = Console.Out;
@@ -109,10 +118,7 @@ public class GameTests
     public void MovesGoOneColumnStopAtTheWallAndPlayTheClip()
     {
         var game = Load();
-        for (int i = 0; i < 3; i++)
-        {
-            game.MDown(performed);
-        }
+        ShowWhole(game);
         var start = Piece();
         Assert.Equal(1, Bells(() => game.MLeft(performed)));
         Assert.Equal(start.Select(cell => (cell.row, cell.col - 1)), Piece());
@@ -148,10 +154,7 @@ public class GameTests
     public void RotateTurnsAQuarterAboutThePivotUnlessANewCellIsTaken()
     {
         var game = Load();
-        for (int i = 0; i < 3; i++)
-        {
-            game.MDown(performed);
-        }
+        ShowWhole(game);
         var cells = Piece();
         var shape = Scene.objects.pieces[At(cells[0]) - 1];
         int x = cells.Min(cell => cell.col) - shape.Key.Min(), y = cells.Min(cell => cell.row) - shape.Value.Min();
@@ -292,10 +295,7 @@ public class GameTests
     public void HandlersDoNothingUnlessPerformedAndRunning()
     {
         var game = Load();
-        for (int i = 0; i < 3; i++)
-        {
-            game.MDown(performed);
-        }
+        ShowWhole(game);
         var cells = Piece();
         var handlers = new Action<InputAction.CallbackContext>[] { game.MLeft, game.MRight, game.MDown, game.RDown, game.Rotate };
         foreach (var handler in handlers)
