@@ -80,10 +80,12 @@ public static class Scene
         var cells = grid.grid_objects.Concat(grid.forscene.SelectMany(box => box)).SelectMany(row => row)
             .ToDictionary(cell => (x: (int)Math.Round(cell.transform.position.x / cell.transform.localScale.x),
                                    y: (int)Math.Round(cell.transform.position.y / cell.transform.localScale.y)));
+        int left = cells.Keys.Min(at => at.x), right = cells.Keys.Max(at => at.x);
+        int bottom = cells.Keys.Min(at => at.y), top = cells.Keys.Max(at => at.y);
         var text = new System.Text.StringBuilder();
-        for (int y = cells.Keys.Max(at => at.y); y >= cells.Keys.Min(at => at.y); y--)
+        for (int y = top; y >= bottom; y--)
         {
-            for (int x = cells.Keys.Min(at => at.x); x <= cells.Keys.Max(at => at.x); x++)
+            for (int x = left; x <= right; x++)
             {
                 int index = cells.TryGetValue((x, y), out var cell) ? objects.pieces_colors.IndexOf(cell.GetComponent<SpriteRenderer>().color) : -1;
                 text.Append(index < 0 ? ' ' : index == 0 ? '.' : (char)('0' + index));
