@@ -144,12 +144,15 @@ public static class Program
                     case 'q': game.Exit(); break;
                 }
             }
-            string frame = Scene.Draw();
-            if (frame != shown && last - drawn >= 0.1)
+            if (last - drawn >= 0.1)
             {
-                Console.Write(Console.IsOutputRedirected ? frame + "\n" : "\x1b[H\x1b[J" + frame);
-                shown = frame;
-                drawn = last;
+                string frame = Scene.Draw();
+                if (frame != shown)
+                {
+                    Console.Write(Console.IsOutputRedirected ? frame + "\n" : "\x1b[H\x1b[J" + frame);
+                    shown = frame;
+                    drawn = last;
+                }
             }
             Thread.Sleep(10);
         }
