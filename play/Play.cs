@@ -77,7 +77,7 @@ public static class Scene
     public static string Draw()
     {
         var grid = objects.my_grid;
-        var cells = grid.grid_objects.Concat(grid.forscene.SelectMany(box => box)).SelectMany(row => row)
+        var cells = grid.grid_objects.Concat(grid.forecast_objects.SelectMany(box => box)).SelectMany(row => row)
             .ToDictionary(cell => (x: (int)Math.Round(cell.transform.position.x / cell.transform.localScale.x),
                                    y: (int)Math.Round(cell.transform.position.y / cell.transform.localScale.y)));
         int left = cells.Keys.Min(at => at.x), right = cells.Keys.Max(at => at.x);

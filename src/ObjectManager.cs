@@ -59,7 +59,7 @@ public class ObjectManager : MonoBehaviour
         private GameManager game_manager = GameObject.Find("GameManager").GetComponent<GameManager>();
 
         public List<List<GameObject>> grid_objects = new List<List<GameObject>>();
-        public List<List<List<GameObject>>> forscene = new List<List<List<GameObject>>>();
+        public List<List<List<GameObject>>> forecast_objects = new List<List<List<GameObject>>>();
         public List<List<int>> set_colors = new List<List<int>>();
 
 
@@ -85,16 +85,16 @@ public class ObjectManager : MonoBehaviour
             }
             for (int p = 0; p < 3; p++)
             {
-                forscene.Add(new List<List<GameObject>>());
+                forecast_objects.Add(new List<List<GameObject>>());
                 for (int i = 0; i < 3; i++)
                 {
-                    forscene[p].Add(new List<GameObject>());
+                    forecast_objects[p].Add(new List<GameObject>());
                     for (int j = 0; j < 3; j++)
                     {
                         // Three 3x3 preview boxes to the right of the grid, stacked five cells
                         // apart, box 0 lowest.
-                        forscene[p][i].Add(UnityEngine.Object.Instantiate(cell, new Vector3(scale * ((width / 2) + 5 + j), scale * (i - 1 + 5 * (p-1)), 0), cell.transform.rotation));
-                        forscene[p][i][j].GetComponentInChildren<SpriteRenderer>().color = base_color;
+                        forecast_objects[p][i].Add(UnityEngine.Object.Instantiate(cell, new Vector3(scale * ((width / 2) + 5 + j), scale * (i - 1 + 5 * (p-1)), 0), cell.transform.rotation));
+                        forecast_objects[p][i][j].GetComponentInChildren<SpriteRenderer>().color = base_color;
                     }
                 }
             }
@@ -124,7 +124,7 @@ public class ObjectManager : MonoBehaviour
                 {
                     for (int j = 0; j < 3; j++)
                     {
-                        forscene[k][i][j].GetComponentInChildren<SpriteRenderer>().color = base_color;
+                        forecast_objects[k][i][j].GetComponentInChildren<SpriteRenderer>().color = base_color;
                     }
                 }
             }
@@ -133,7 +133,7 @@ public class ObjectManager : MonoBehaviour
                 for (int i = 0; i < pieces[forecast[k]].Key.Length; i++)
                 {
                     // Offsets -1..1 are shifted by one to index the 3x3 preview box.
-                    forscene[k][pieces[forecast[k]].Value[i] + 1][pieces[forecast[k]].Key[i] + 1].GetComponentInChildren<SpriteRenderer>().color = color_list[forecast[k] + 1];
+                    forecast_objects[k][pieces[forecast[k]].Value[i] + 1][pieces[forecast[k]].Key[i] + 1].GetComponentInChildren<SpriteRenderer>().color = color_list[forecast[k] + 1];
                 }
             }
         }

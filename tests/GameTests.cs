@@ -42,7 +42,7 @@ public class GameTests
          where At((row, col)) != 0 && Grid.set_colors[row][col] == 0 select (row, col)).ToList();
 
     static int Locked => Grid.set_colors.Sum(row => row.Count(colour => colour != 0));
-    static string Preview(int box) => string.Concat(Grid.forscene[box].SelectMany(row => row).Select(Colour));
+    static string Preview(int box) => string.Concat(Grid.forecast_objects[box].SelectMany(row => row).Select(Colour));
     static string Sprite(Button button) => button.GetComponent<Image>().sprite.name;
 
     static void Fill(int row, int from = 0)
