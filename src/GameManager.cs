@@ -132,8 +132,8 @@ public class GameManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Each handler writes back only the cells that changed (saver[0] newly covered, saver[1]
-    /// vacated); a null saver means the move was blocked and nothing is redrawn.
+    /// Each handler writes back only the cells that changed (grid_update[0] newly covered,
+    /// grid_update[1] vacated); a null grid_update means the move was blocked and nothing is redrawn.
     /// </summary>
     public void Rotate(InputAction.CallbackContext context)
     {
@@ -141,12 +141,12 @@ public class GameManager : MonoBehaviour
         {
             main_audio_source.PlayOneShot(move_clip);
 
-            var saver = my_piece.rotate(my_grid.set_colors);
-            if (saver != null)
+            var grid_update = my_piece.rotate(my_grid.set_colors);
+            if (grid_update != null)
             {
                 // Colour index is piece_number + 1 because index 0 of pieces_colors is the
                 // empty-cell colour.
-                my_grid.UpdateColors(saver[1], saver[0], pieces_colors[piece_number+1]);
+                my_grid.UpdateColors(grid_update[1], grid_update[0], pieces_colors[piece_number+1]);
             }
         }
     }
@@ -157,10 +157,10 @@ public class GameManager : MonoBehaviour
         {
             main_audio_source.PlayOneShot(move_clip);
 
-            var saver = my_piece.move(my_grid.set_colors, 1, 0);
-            if (saver != null)
+            var grid_update = my_piece.move(my_grid.set_colors, 1, 0);
+            if (grid_update != null)
             {
-                my_grid.UpdateColors(saver[1], saver[0], pieces_colors[piece_number+1]);
+                my_grid.UpdateColors(grid_update[1], grid_update[0], pieces_colors[piece_number+1]);
             }
         }
     }
@@ -171,10 +171,10 @@ public class GameManager : MonoBehaviour
         {
             main_audio_source.PlayOneShot(move_clip);
 
-            var saver = my_piece.move(my_grid.set_colors, -1, 0);
-            if (saver != null)
+            var grid_update = my_piece.move(my_grid.set_colors, -1, 0);
+            if (grid_update != null)
             {
-                my_grid.UpdateColors(saver[1], saver[0], pieces_colors[piece_number+1]);
+                my_grid.UpdateColors(grid_update[1], grid_update[0], pieces_colors[piece_number+1]);
             }
         }
     }
@@ -185,10 +185,10 @@ public class GameManager : MonoBehaviour
         {
             main_audio_source.PlayOneShot(move_clip);
             
-            var saver = my_piece.move(my_grid.set_colors, 0, -1);
-            if (saver != null)
+            var grid_update = my_piece.move(my_grid.set_colors, 0, -1);
+            if (grid_update != null)
             {
-                my_grid.UpdateColors(saver[1], saver[0], pieces_colors[piece_number+1]);
+                my_grid.UpdateColors(grid_update[1], grid_update[0], pieces_colors[piece_number+1]);
             }
         }
     }
@@ -203,11 +203,11 @@ public class GameManager : MonoBehaviour
         {
             main_audio_source.PlayOneShot(move_clip);
             
-            var saver = my_piece.move(my_grid.set_colors, 0, -1);
-            while (saver != null)
+            var grid_update = my_piece.move(my_grid.set_colors, 0, -1);
+            while (grid_update != null)
             {
-                my_grid.UpdateColors(saver[1], saver[0], pieces_colors[piece_number+1]);
-                saver = my_piece.move(my_grid.set_colors, 0, -1);
+                my_grid.UpdateColors(grid_update[1], grid_update[0], pieces_colors[piece_number+1]);
+                grid_update = my_piece.move(my_grid.set_colors, 0, -1);
             }
         }
     }
