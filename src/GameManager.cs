@@ -64,7 +64,7 @@ public class GameManager : MonoBehaviour
         pieces_forecast[2] = UnityEngine.Random.Range(0, pieces.Count);
         // The value returned here is overwritten two lines below, so the first piece is an
         // independent random pick rather than forecast slot 0.
-        piece_number = shift_forcast();
+        piece_number = shift_forecast();
         my_grid.BurnForecast(pieces_forecast, pieces_colors, pieces);
         piece_number = UnityEngine.Random.Range(0, pieces.Count);
         // Spawns centred horizontally; subtracting the lowest Y offset puts the piece's bottom
@@ -215,7 +215,7 @@ public class GameManager : MonoBehaviour
     /// <summary>
     /// Pops the front of the forecast, shifts the rest up and refills the last slot at random.
     /// </summary>
-    int shift_forcast()
+    int shift_forecast()
     {
         int return_val = pieces_forecast[0];
 
@@ -259,7 +259,7 @@ public class GameManager : MonoBehaviour
             // Locking must come before spawning so row clearing and the new piece's free-space
             // checks see the settled cells.
             my_grid.BurnColor(my_piece.getPositions(), piece_number + 1, pieces_colors);
-            piece_number = shift_forcast();
+            piece_number = shift_forecast();
             my_grid.BurnForecast(pieces_forecast, pieces_colors, pieces);
             my_piece = new Piece(pieces[piece_number].Key, pieces[piece_number].Value, Mathf.FloorToInt(manager.width / 2), manager.height - Mathf.Min(pieces[piece_number].Value), manager.height, manager.width);
             StartCoroutine(MoveDown());
