@@ -21,12 +21,12 @@ public class Piece
 
     public List<Vector2Int> getPositions()
     {
-        List<Vector2Int> toret = new List<Vector2Int>();
+        List<Vector2Int> positions = new List<Vector2Int>();
         for (int i = 0; i < XArray.Length; ++i)
         {
-            toret.Add(new Vector2Int(XArray[i] + x_, YArray[i] + y_));
+            positions.Add(new Vector2Int(XArray[i] + x_, YArray[i] + y_));
         }
-        return toret;
+        return positions;
     }
     public List<List<Vector2Int>> compare(List<Vector2Int> prev)
     {
@@ -43,19 +43,19 @@ public class Piece
         }
         foreach (var node in future)
         {
-            bool flag = true;
+            bool newly_covered = true;
             foreach (var node2 in prev_filtrated)
             {
                 if (node == node2)
                 {
-                    flag = false;
+                    newly_covered = false;
                     // Removing each matched cell leaves prev_filtrated with only the vacated
                     // cells; it is safe here because the loop breaks straight after.
                     prev_filtrated.Remove(node2);
                     break;
                 }
             }
-            if (flag == true && node.y < height)
+            if (newly_covered == true && node.y < height)
             {
                 compared.Add(node);
             }
