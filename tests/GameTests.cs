@@ -8,9 +8,9 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// One test a job, each through scene 0 as play/ builds it, moving the stand-in's clock on by hand
-/// in frames of 0.01 s; then the rules the jobs rest on. Seed 1 makes the first piece one that is
-/// not its own mirror image, so a wrong turn shows.
+/// One test for each thing the game does, each through scene 0 as play/ builds it, moving the
+/// stand-in's clock on by hand in frames of 0.01 s; then the rules those rest on. Seed 1 makes the
+/// first piece one that is not its own mirror image, so a wrong turn shows.
 /// </summary>
 public class GameTests
 {
