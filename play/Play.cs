@@ -147,11 +147,11 @@ public static class Program
             if (last - drawn >= 0.1)
             {
                 string frame = Scene.Draw();
+                drawn = last;
                 if (frame != shown)
                 {
                     Console.Write(Console.IsOutputRedirected ? frame + "\n" : "\x1b[H\x1b[J" + frame);
                     shown = frame;
-                    drawn = last;
                 }
             }
             Thread.Sleep(10);
